@@ -1,0 +1,43 @@
+using Dorravel.Workspace.Abstractions.Core;
+using Dorravel.Workspace.Plugin.Object.Storage.Bunny.Extensions;
+using BunnyCDN.Net.Storage;
+
+namespace Dorravel.Workspace.Plugin.Object.Storage.Bunny.Helpers;
+
+public static class BunnyStorageHelper
+{
+    private static BunnyCDNStorage? _bunnyCDNStorage;
+
+    public static BunnyCDNStorage? GetStorage(string bucket, IComponentContext componentContext)
+    {
+        string pluginName = "HWS_PLUGIN_OBJECT_STORAGE_BUNNY";
+        // The client is built once and cached for the process, so later calls with a different
+        // bucket still get the first zone.
+        if (_bunnyCDNStorage == null)
+        {
+            string? bunnyBaseUrl = (string?)componentContext.GetConfig(
+              pluginName,
+              HWSConfiguration.Get().Plugin().BunnyObjectStorage().ApiKey
+            );
+            string? storageZoneName = (string?)componentContext.GetConfig(
+              pluginName,
+              HWSConfiguration.Get().Plugin().BunnyObjectStorage().StorageZoneName
+            );
+            string? mainReplicationRegion = (string?)componentContext.GetConfig(
+              pluginName,
+              HWSConfiguration.Get().Plugin().BunnyObjectStorage().MainReplicationRegion
+            );
+
+            // The replication region may be empty; only the key and zone are required.
+            if (string.IsNullOrEmpty(bunnyBaseUrl) || string.IsNullOrEmpty(storageZoneName))
+            {
+                throw new Exception("Missing Bunny credentials");
+            }
+            // A blank bucket falls back to the configured storage zone.
+            string bucketName = !string.IsNullOrWhiteSpace(bucket) ? bucket : storageZoneName;
+            _bunnyCDNStorage = new BunnyCDNStorage(bucketName, bunnyBaseUrl, mainReplicationRegion, null);
+
+        }
+        return _bunnyCDNStorage;
+    }
+}
