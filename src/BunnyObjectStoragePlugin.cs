@@ -33,6 +33,9 @@ public class BunnyObjectStoragePlugin : DorravelWorkspacePluginBase, IObjectStor
     private readonly IComponentContext _componentContext;
     public override string GetCode() => "HWS_PLUGIN_OBJECT_STORAGE_BUNNY";
     public override string GetProvider() => "HWS_PROVIDER_OBJECT_STORAGE";
+    // Base URLs of the account and storage APIs, read from the environment at each call.
+    public static string ApiUrl => Environment.GetEnvironmentVariable("BUNNY_API_URL") ?? "https://api.bunny.net";
+    public static string StorageUrl => Environment.GetEnvironmentVariable("BUNNY_STORAGE_URL") ?? "https://storage.bunnycdn.com";
     /// <summary>
     /// Loading succeeds only when the API key, CDN URL, storage zone name and main replication
     /// region are all non-blank. The master key is not checked here, so the zone calls can still
@@ -118,7 +121,7 @@ public class BunnyObjectStoragePlugin : DorravelWorkspacePluginBase, IObjectStor
                 // Listing the zone root with the storage access key is the probe. Any non-success
                 // status, for example 401 for a wrong key or 404 for an unknown zone, is returned
                 // as invalid configuration along with the response body.
-                var url = $"https://storage.bunnycdn.com/{storageZone}/";
+                var url = $"{StorageUrl}/{storageZone}/";
                 var response = await client.GetAsync(url);
 
                 if (!response.IsSuccessStatusCode)
@@ -164,6 +167,7 @@ public class BunnyObjectStoragePlugin : DorravelWorkspacePluginBase, IObjectStor
     var _bunnyCdnUrl = HWSConfiguration.Get().Plugin().BunnyObjectStorage().CdnUrl;
     var _bunnyStorageZoneName = HWSConfiguration.Get().Plugin().BunnyObjectStorage().StorageZoneName;
     var _bunnyMainReplicationRegion = HWSConfiguration.Get().Plugin().BunnyObjectStorage().MainReplicationRegion;
+    var _bunnyMasterKey = HWSConfiguration.Get().Plugin().BunnyObjectStorage().MasterKey;
 
     if (configs.GetValueOrDefault(_bunnyApiKey)?.ToString() is string apiKey && !string.IsNullOrWhiteSpace(apiKey))
     {
@@ -183,6 +187,11 @@ public class BunnyObjectStoragePlugin : DorravelWorkspacePluginBase, IObjectStor
     if (configs.GetValueOrDefault(_bunnyMainReplicationRegion)?.ToString() is string mainReplicationRegion && !string.IsNullOrWhiteSpace(mainReplicationRegion))
     {
         _componentContext.SetConfig(code, _bunnyMainReplicationRegion, mainReplicationRegion);
+    }
+
+    if (configs.GetValueOrDefault(_bunnyMasterKey)?.ToString() is string masterKey && !string.IsNullOrWhiteSpace(masterKey))
+    {
+        _componentContext.SetConfig(code, _bunnyMasterKey, masterKey);
     }
 
     return SuccessCodes.Get().Core().CONFIGURATION_SET_SUCCESSFULLY.GetAPIResult();
@@ -266,7 +275,7 @@ public class BunnyObjectStoragePlugin : DorravelWorkspacePluginBase, IObjectStor
             using var httpClient = new HttpClient();
             httpClient.DefaultRequestHeaders.Add("AccessKey", bunnyMasterKey);
 
-            var response = await httpClient.GetAsync("https://api.bunny.net/storagezone");
+            var response = await httpClient.GetAsync($"{ApiUrl}/storagezone");
             if (!response.IsSuccessStatusCode)
             {
                 return ErrorCodes.Get().Generic().GENERIC.GetAPIResult($"Bunny API error: {response.StatusCode} {await response.Content.ReadAsStringAsync()}");
@@ -341,7 +350,7 @@ public class BunnyObjectStoragePlugin : DorravelWorkspacePluginBase, IObjectStor
             var json = JsonSerializer.Serialize(payload);
             var content = new StringContent(json, Encoding.UTF8, "application/json");
 
-            var response = await httpClient.PostAsync("https://api.bunny.net/storagezone", content);
+            var response = await httpClient.PostAsync($"{ApiUrl}/storagezone", content);
 
             if (!response.IsSuccessStatusCode)
             {
@@ -387,7 +396,7 @@ public class BunnyObjectStoragePlugin : DorravelWorkspacePluginBase, IObjectStor
             httpClient.DefaultRequestHeaders.Add("AccessKey", bunnyMasterKey);
 
             // The bucket name is placed directly into the URL path.
-            var response = await httpClient.DeleteAsync($"https://api.bunny.net/storagezone/{bucket}");
+            var response = await httpClient.DeleteAsync($"{ApiUrl}/storagezone/{bucket}");
 
             if (!response.IsSuccessStatusCode)
             {
@@ -603,8 +612,8 @@ public class BunnyObjectStoragePlugin : DorravelWorkspacePluginBase, IObjectStor
             // Handle folder deletion
             if (objectKey.EndsWith("/"))
             {
-                // A trailing "/" marks a folder. Its files are deleted under zone/bucket/key,
-                // which is a different root from the single-file path above.
+                // A trailing "/" marks a folder. Its files are deleted under zone/key, the same
+                // root as the single-file path above.
                 await DeleteFolderAsync(bunnyCDNStorage, bunnyCDNStorage.StorageZoneName, bucket, objectKey);
                 return ObjectStorageSuccessCodeExtension.Get().ObjectStorage().OBJECT_DELETED.GetAPIResult(data: $"Deleted folder and its contents: {objectKey}");
             }
@@ -629,7 +638,7 @@ public class BunnyObjectStoragePlugin : DorravelWorkspacePluginBase, IObjectStor
     /// </summary>
     private static async Task DeleteFolderAsync(BunnyCDNStorage bunnyCDNStorage, string storageZone, string bucket, string folderKey)
     {
-        var objects = await bunnyCDNStorage.GetStorageObjectsAsync($"/{storageZone}/{bucket}/{folderKey}");
+        var objects = await bunnyCDNStorage.GetStorageObjectsAsync($"/{storageZone}/{folderKey}");
 
         foreach (var obj in objects)
         {
@@ -639,7 +648,7 @@ public class BunnyObjectStoragePlugin : DorravelWorkspacePluginBase, IObjectStor
             }
             else
             {
-                var objectPath = $"/{storageZone}/{bucket}/{folderKey}{obj.ObjectName}";
+                var objectPath = $"/{storageZone}/{folderKey}{obj.ObjectName}";
                 await bunnyCDNStorage.DeleteObjectAsync(objectPath);
             }
         }
@@ -648,7 +657,7 @@ public class BunnyObjectStoragePlugin : DorravelWorkspacePluginBase, IObjectStor
 
 
     /// <summary>
-    /// Only a folder directly under zone/bucket is matched, ignoring case and a trailing "/". A
+    /// Only a folder directly under the zone root is matched, ignoring case and a trailing "/". A
     /// nested prefix such as "a/b/" never matches and returns OBJECT_NOT_FOUND.
     /// </summary>
     public async Task<APIResult> DeleteObjects(string bucket, string prefix)
@@ -661,7 +670,7 @@ public class BunnyObjectStoragePlugin : DorravelWorkspacePluginBase, IObjectStor
             }
 
             var bunnyStorage = BunnyStorageHelper.GetStorage(bucket, _componentContext);
-            var objects = await bunnyStorage.GetStorageObjectsAsync($"/{bunnyStorage.StorageZoneName}/{bucket}/");
+            var objects = await bunnyStorage.GetStorageObjectsAsync($"/{bunnyStorage.StorageZoneName}/");
             bool exists = objects.Any(o => o.IsDirectory && o.ObjectName.Equals(prefix.TrimEnd('/'), StringComparison.OrdinalIgnoreCase));
 
             if (!exists)
@@ -786,10 +795,9 @@ public class BunnyObjectStoragePlugin : DorravelWorkspacePluginBase, IObjectStor
             var signatureRaw = $"{accessKey}{objectKey}{expiryTimestamp}";
             var token = ComputeMD5Hash(signatureRaw);
 
-            // The CDN URL is used as stored. A trailing "/" in it produces "//" before the
-            // container.
+            // A trailing "/" in the CDN URL is trimmed, as in UploadObject.
             var presignedUrl =
-                $"{cdnUrl}/{targetContainer}{objectKey}?token={token}&expires={expiryTimestamp}";
+                $"{cdnUrl.TrimEnd('/')}/{targetContainer}{objectKey}?token={token}&expires={expiryTimestamp}";
 
             return ObjectStorageSuccessCodeExtension.Get().ObjectStorage().OBJECT_URL_GENERATED.GetAPIResult(data: new
             {

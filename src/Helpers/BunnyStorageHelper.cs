@@ -11,9 +11,10 @@ public static class BunnyStorageHelper
     public static BunnyCDNStorage? GetStorage(string bucket, IComponentContext componentContext)
     {
         string pluginName = "HWS_PLUGIN_OBJECT_STORAGE_BUNNY";
-        // The client is built once and cached for the process, so later calls with a different
-        // bucket still get the first zone.
-        if (_bunnyCDNStorage == null)
+        // The client is cached for the process and built anew when the zone asked for differs
+        // from the cached client's zone. A blank bucket means the configured zone.
+        string? configuredZone = (string?)componentContext.GetConfig(pluginName, HWSConfiguration.Get().Plugin().BunnyObjectStorage().StorageZoneName);
+        if (_bunnyCDNStorage == null || _bunnyCDNStorage.StorageZoneName != (!string.IsNullOrWhiteSpace(bucket) ? bucket : configuredZone))
         {
             string? bunnyBaseUrl = (string?)componentContext.GetConfig(
               pluginName,
