@@ -17,7 +17,7 @@ public static class BunnyServer
         var zones = new Dictionary<string, string?>(); // zone name -> region
         var files = new Dictionary<string, (byte[] Bytes, DateTime Changed)>(); // "zone/dir/file" -> content
         bool Allowed(HttpContext context, string? key) => !string.IsNullOrEmpty(key) && context.Request.Headers["AccessKey"] == key;
-        void RemoveUnder(string prefix) { foreach (var k in files.Keys.Where(k => k.StartsWith(prefix)).ToList()) files.Remove(k); }
+        int RemoveUnder(string prefix) => files.Keys.Where(k => k.StartsWith(prefix)).ToList().Count(files.Remove);
 
         app.MapGet("/storagezone", (HttpContext context) =>
         {
@@ -70,9 +70,7 @@ public static class BunnyServer
                         files[key] = (body.ToArray(), DateTime.UtcNow);
                         return Results.StatusCode(StatusCodes.Status201Created);
                     case "DELETE" when folder:
-                        var count = files.Count;
-                        RemoveUnder(key);
-                        return count == files.Count ? Results.NotFound() : Results.Ok();
+                        return RemoveUnder(key) == 0 ? Results.NotFound() : Results.Ok();
                     case "DELETE":
                         return files.Remove(key) ? Results.Ok() : Results.NotFound();
                     default:
