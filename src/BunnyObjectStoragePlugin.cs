@@ -450,12 +450,18 @@ public class BunnyObjectStoragePlugin : DorravelWorkspacePluginBase, IObjectStor
             var bunnyStorage = BunnyStorageHelper.GetStorage(bucket, _componentContext);
             var fullPath = "/" + bunnyStorage.StorageZoneName + "/" + key;
             // The library downloads to a file, so the bytes pass through a temp file that is
-            // deleted once read. If the download throws, the catch below is reached before the
-            // delete runs.
+            // deleted once read, or when the download throws.
             var tempFilePath = Path.GetTempFileName();
-            await bunnyStorage.DownloadObjectAsync(fullPath, tempFilePath);
-            byte[] bytes = await File.ReadAllBytesAsync(tempFilePath);
-            File.Delete(tempFilePath);
+            byte[] bytes;
+            try
+            {
+                await bunnyStorage.DownloadObjectAsync(fullPath, tempFilePath);
+                bytes = await File.ReadAllBytesAsync(tempFilePath);
+            }
+            finally
+            {
+                File.Delete(tempFilePath);
+            }
             // A zero-length object cannot be told apart from a missing one here, and both are
             // reported as OBJECT_NOT_FOUND.
             if (bytes == null || bytes.Length == 0)
@@ -619,6 +625,10 @@ public class BunnyObjectStoragePlugin : DorravelWorkspacePluginBase, IObjectStor
             }
             // Delete file
             var deleteResult = await bunnyCDNStorage.DeleteObjectAsync(objectPath);
+            if (!deleteResult)
+            {
+                return ErrorCodes.Get().Generic().GENERIC.GetAPIResult("Could not delete: " + objectKey);
+            }
 
             return ObjectStorageSuccessCodeExtension.Get().ObjectStorage().OBJECT_DELETED.GetAPIResult(data: $"Deleted: {objectKey}");
         }
@@ -678,9 +688,8 @@ public class BunnyObjectStoragePlugin : DorravelWorkspacePluginBase, IObjectStor
                 return ObjectStorageErrorCodesExtension.Get().ObjectStorage().OBJECT_NOT_FOUND.GetAPIResult("Folder not found: " + prefix);
             }
 
-            // The prefix is passed on untrimmed, so it should end with "/" for the child paths to
-            // be joined correctly.
-            await DeleteFolderAsync(bunnyStorage, bunnyStorage.StorageZoneName, bucket, prefix);
+            // The prefix is passed on with one trailing "/", so the child paths are joined correctly.
+            await DeleteFolderAsync(bunnyStorage, bunnyStorage.StorageZoneName, bucket, prefix.TrimEnd('/') + "/");
             return ObjectStorageSuccessCodeExtension.Get().ObjectStorage().OBJECTS_DELETED.GetAPIResult(data: $"Deleted folder '{prefix}'.");
 
 
@@ -755,8 +764,8 @@ public class BunnyObjectStoragePlugin : DorravelWorkspacePluginBase, IObjectStor
 
 
     /// <summary>
-    /// Builds a token URL without any request. The token covers only the API key, the object key
-    /// and the expiry, so the container segment is not part of the signed data.
+    /// Builds a token URL without any request. The token covers the API key, the URL's path
+    /// (container segment and object key) and the expiry.
     /// </summary>
     public async Task<APIResult> GetPresignedUrl(string bucket, string objectKey, TimeSpan expiry)
     {
@@ -792,7 +801,7 @@ public class BunnyObjectStoragePlugin : DorravelWorkspacePluginBase, IObjectStor
             var expiryTimestamp = DateTimeOffset.UtcNow.Add(expiry).ToUnixTimeSeconds();
 
             // Compute MD5 hash for signature
-            var signatureRaw = $"{accessKey}{objectKey}{expiryTimestamp}";
+            var signatureRaw = $"{accessKey}/{targetContainer}{objectKey}{expiryTimestamp}";
             var token = ComputeMD5Hash(signatureRaw);
 
             // A trailing "/" in the CDN URL is trimmed, as in UploadObject.

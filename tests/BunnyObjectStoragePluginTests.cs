@@ -207,14 +207,16 @@ public class BunnyObjectStoragePluginTests : IClassFixture<ServerFixture>
     }
 
     [Fact]
-    public async Task DeleteObjects_RemovesAFolderUnderTheZone_AndAnswersNotFoundForAnUnknownOne()
+    public async Task DeleteObjects_RemovesAFolderUnderTheZone_WithOrWithoutTrailingSlash_AndAnswersNotFoundForAnUnknownOne()
     {
         var (plugin, zone) = await NewZone();
         await plugin.UploadObject(zone, "docs/a.txt", Text("a"));
+        await plugin.UploadObject(zone, "img/p.txt", Text("p"));
         await plugin.UploadObject(zone, "keep.txt", Text("k"));
 
         Assert.Equal("OBJECT_NOT_FOUND", (await plugin.DeleteObjects(zone, "other/")).Code);
         Assert.Equal("OBJECTS_DELETED", (await plugin.DeleteObjects(zone, "docs/")).Code);
+        Assert.Equal("OBJECTS_DELETED", (await plugin.DeleteObjects(zone, "img")).Code);
         Assert.Equal(["keep.txt"], Names(await plugin.ListObjects(zone)));
     }
 
@@ -231,7 +233,7 @@ public class BunnyObjectStoragePluginTests : IClassFixture<ServerFixture>
     }
 
     [Fact]
-    public async Task GetPresignedUrl_SignsKeyAndExpiry_UnderTheTrimmedCdnUrl()
+    public async Task GetPresignedUrl_SignsTheUrlPathAndExpiry_UnderTheTrimmedCdnUrl()
     {
         var plugin = NewPlugin();
         var result = await plugin.GetPresignedUrl("zone", "docs/a.txt", TimeSpan.FromMinutes(5));
@@ -239,7 +241,7 @@ public class BunnyObjectStoragePluginTests : IClassFixture<ServerFixture>
 
         var match = Regex.Match(url, @"^https://cdn\.example\.test/zone/docs/a\.txt\?token=([0-9a-f]{32})&expires=(\d+)$");
         Assert.True(match.Success, url);
-        var signed = MD5.HashData(Encoding.UTF8.GetBytes("store-key/docs/a.txt" + match.Groups[2].Value));
+        var signed = MD5.HashData(Encoding.UTF8.GetBytes("store-key" + new Uri(url).AbsolutePath + match.Groups[2].Value));
         Assert.Equal(Convert.ToHexStringLower(signed), match.Groups[1].Value);
     }
 
