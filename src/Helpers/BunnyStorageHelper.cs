@@ -16,7 +16,7 @@ public static class BunnyStorageHelper
         string? configuredZone = (string?)componentContext.GetConfig(pluginName, HWSConfiguration.Get().Plugin().BunnyObjectStorage().StorageZoneName);
         if (_bunnyCDNStorage == null || _bunnyCDNStorage.StorageZoneName != (!string.IsNullOrWhiteSpace(bucket) ? bucket : configuredZone))
         {
-            string? bunnyBaseUrl = (string?)componentContext.GetConfig(
+            string? bunnyApiKey = (string?)componentContext.GetConfig(
               pluginName,
               HWSConfiguration.Get().Plugin().BunnyObjectStorage().ApiKey
             );
@@ -30,13 +30,13 @@ public static class BunnyStorageHelper
             );
 
             // The replication region may be empty; only the key and zone are required.
-            if (string.IsNullOrEmpty(bunnyBaseUrl) || string.IsNullOrEmpty(storageZoneName))
+            if (string.IsNullOrEmpty(bunnyApiKey) || string.IsNullOrEmpty(storageZoneName))
             {
                 throw new Exception("Missing Bunny credentials");
             }
             // A blank bucket falls back to the configured storage zone.
             string bucketName = !string.IsNullOrWhiteSpace(bucket) ? bucket : storageZoneName;
-            _bunnyCDNStorage = new BunnyCDNStorage(bucketName, bunnyBaseUrl, mainReplicationRegion, null);
+            _bunnyCDNStorage = new BunnyCDNStorage(bucketName, bunnyApiKey, mainReplicationRegion, null);
 
         }
         return _bunnyCDNStorage;
