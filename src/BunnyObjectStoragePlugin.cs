@@ -50,11 +50,11 @@ public class BunnyObjectStoragePlugin : DorravelWorkspacePluginBase, IObjectStor
         var cdnUrl = (string)_componentContext.GetConfig(GetCode(), HWSConfiguration.Get().Plugin().BunnyObjectStorage().CdnUrl);
         if (string.IsNullOrWhiteSpace(cdnUrl))
             status = false;
-        var StorageZoneName = (string)_componentContext.GetConfig(GetCode(), HWSConfiguration.Get().Plugin().BunnyObjectStorage().StorageZoneName);
-        if (string.IsNullOrWhiteSpace(StorageZoneName))
+        var storageZoneName = (string)_componentContext.GetConfig(GetCode(), HWSConfiguration.Get().Plugin().BunnyObjectStorage().StorageZoneName);
+        if (string.IsNullOrWhiteSpace(storageZoneName))
             status = false;
-        var MainReplicationRegion = (string)_componentContext.GetConfig(GetCode(), HWSConfiguration.Get().Plugin().BunnyObjectStorage().MainReplicationRegion);
-        if (string.IsNullOrWhiteSpace(MainReplicationRegion))
+        var mainReplicationRegion = (string)_componentContext.GetConfig(GetCode(), HWSConfiguration.Get().Plugin().BunnyObjectStorage().MainReplicationRegion);
+        if (string.IsNullOrWhiteSpace(mainReplicationRegion))
             status = false;
         Status = status
             ? SuccessCodes.Get().DorravelWorkspace().COMPONENT_LOADED.GetAPIResult()
@@ -163,35 +163,35 @@ public class BunnyObjectStoragePlugin : DorravelWorkspacePluginBase, IObjectStor
 
     if (configs == null) configs = new Dictionary<string, object>();
 
-    var _bunnyApiKey = HWSConfiguration.Get().Plugin().BunnyObjectStorage().ApiKey;
-    var _bunnyCdnUrl = HWSConfiguration.Get().Plugin().BunnyObjectStorage().CdnUrl;
-    var _bunnyStorageZoneName = HWSConfiguration.Get().Plugin().BunnyObjectStorage().StorageZoneName;
-    var _bunnyMainReplicationRegion = HWSConfiguration.Get().Plugin().BunnyObjectStorage().MainReplicationRegion;
-    var _bunnyMasterKey = HWSConfiguration.Get().Plugin().BunnyObjectStorage().MasterKey;
+    var apiKeyKey = HWSConfiguration.Get().Plugin().BunnyObjectStorage().ApiKey;
+    var cdnUrlKey = HWSConfiguration.Get().Plugin().BunnyObjectStorage().CdnUrl;
+    var storageZoneNameKey = HWSConfiguration.Get().Plugin().BunnyObjectStorage().StorageZoneName;
+    var mainReplicationRegionKey = HWSConfiguration.Get().Plugin().BunnyObjectStorage().MainReplicationRegion;
+    var masterKeyKey = HWSConfiguration.Get().Plugin().BunnyObjectStorage().MasterKey;
 
-    if (configs.GetValueOrDefault(_bunnyApiKey)?.ToString() is string apiKey && !string.IsNullOrWhiteSpace(apiKey))
+    if (configs.GetValueOrDefault(apiKeyKey)?.ToString() is string apiKey && !string.IsNullOrWhiteSpace(apiKey))
     {
-        _componentContext.SetConfig(code, _bunnyApiKey, apiKey);
+        _componentContext.SetConfig(code, apiKeyKey, apiKey);
     }
 
-    if (configs.GetValueOrDefault(_bunnyCdnUrl)?.ToString() is string cdnUrl && !string.IsNullOrWhiteSpace(cdnUrl))
+    if (configs.GetValueOrDefault(cdnUrlKey)?.ToString() is string cdnUrl && !string.IsNullOrWhiteSpace(cdnUrl))
     {
-        _componentContext.SetConfig(code, _bunnyCdnUrl, cdnUrl);
+        _componentContext.SetConfig(code, cdnUrlKey, cdnUrl);
     }
 
-    if (configs.GetValueOrDefault(_bunnyStorageZoneName)?.ToString() is string storageZoneName && !string.IsNullOrWhiteSpace(storageZoneName))
+    if (configs.GetValueOrDefault(storageZoneNameKey)?.ToString() is string storageZoneName && !string.IsNullOrWhiteSpace(storageZoneName))
     {
-        _componentContext.SetConfig(code, _bunnyStorageZoneName, storageZoneName);
+        _componentContext.SetConfig(code, storageZoneNameKey, storageZoneName);
     }
 
-    if (configs.GetValueOrDefault(_bunnyMainReplicationRegion)?.ToString() is string mainReplicationRegion && !string.IsNullOrWhiteSpace(mainReplicationRegion))
+    if (configs.GetValueOrDefault(mainReplicationRegionKey)?.ToString() is string mainReplicationRegion && !string.IsNullOrWhiteSpace(mainReplicationRegion))
     {
-        _componentContext.SetConfig(code, _bunnyMainReplicationRegion, mainReplicationRegion);
+        _componentContext.SetConfig(code, mainReplicationRegionKey, mainReplicationRegion);
     }
 
-    if (configs.GetValueOrDefault(_bunnyMasterKey)?.ToString() is string masterKey && !string.IsNullOrWhiteSpace(masterKey))
+    if (configs.GetValueOrDefault(masterKeyKey)?.ToString() is string masterKey && !string.IsNullOrWhiteSpace(masterKey))
     {
-        _componentContext.SetConfig(code, _bunnyMasterKey, masterKey);
+        _componentContext.SetConfig(code, masterKeyKey, masterKey);
     }
 
     return SuccessCodes.Get().Core().CONFIGURATION_SET_SUCCESSFULLY.GetAPIResult();

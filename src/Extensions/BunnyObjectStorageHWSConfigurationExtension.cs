@@ -8,6 +8,6 @@ public static class BunnyObjectStorageHWSConfigurationExtension
     /// Returns a fresh instance on every call; the receiver is not used.
     /// </summary>
     public static BunnyObjectStorageHWSConfiguration BunnyObjectStorage(
-      this PluginHWSConfiguration ev
+      this PluginHWSConfiguration configuration
     ) => new();
 }
