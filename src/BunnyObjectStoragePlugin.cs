@@ -202,7 +202,7 @@ public class BunnyObjectStoragePlugin : DorravelWorkspacePluginBase, IObjectStor
         try
         {
 
-            return SuccessCodes.Get().DorravelWorkspace().COMPONENT_INSTALLED.GetAPIResult();;
+            return SuccessCodes.Get().DorravelWorkspace().COMPONENT_INSTALLED.GetAPIResult();
         }
         catch (Exception e)
         {
@@ -376,7 +376,6 @@ public class BunnyObjectStoragePlugin : DorravelWorkspacePluginBase, IObjectStor
     {
         try
         {
-            string bunnyMainReplicationRegion = (string)_componentContext.GetConfig(GetCode(), HWSConfiguration.Get().Plugin().BunnyObjectStorage().MainReplicationRegion);
             string bunnyMasterKey = ((string)_componentContext.GetConfig(GetCode(), HWSConfiguration.Get().Plugin().BunnyObjectStorage().MasterKey))?.Trim();
             if (string.IsNullOrEmpty(bunnyMasterKey))
             {
