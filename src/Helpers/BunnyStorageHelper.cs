@@ -13,16 +13,15 @@ public static class BunnyStorageHelper
         string pluginName = "HWS_PLUGIN_OBJECT_STORAGE_BUNNY";
         // The client is cached for the process and built anew when the zone asked for differs
         // from the cached client's zone. A blank bucket means the configured zone.
-        string? configuredZone = (string?)componentContext.GetConfig(pluginName, HWSConfiguration.Get().Plugin().BunnyObjectStorage().StorageZoneName);
-        if (_bunnyCDNStorage == null || _bunnyCDNStorage.StorageZoneName != (!string.IsNullOrWhiteSpace(bucket) ? bucket : configuredZone))
+        string? storageZoneName = (string?)componentContext.GetConfig(
+          pluginName,
+          HWSConfiguration.Get().Plugin().BunnyObjectStorage().StorageZoneName
+        );
+        if (_bunnyCDNStorage == null || _bunnyCDNStorage.StorageZoneName != (!string.IsNullOrWhiteSpace(bucket) ? bucket : storageZoneName))
         {
             string? bunnyApiKey = (string?)componentContext.GetConfig(
               pluginName,
               HWSConfiguration.Get().Plugin().BunnyObjectStorage().ApiKey
-            );
-            string? storageZoneName = (string?)componentContext.GetConfig(
-              pluginName,
-              HWSConfiguration.Get().Plugin().BunnyObjectStorage().StorageZoneName
             );
             string? mainReplicationRegion = (string?)componentContext.GetConfig(
               pluginName,
